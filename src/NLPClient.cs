@@ -326,7 +326,8 @@ namespace SelroDex.NLP
     }
 
     /// <summary>
-    /// Completes the stream on close so it is not left half-open; status is not changed here.
+    /// Completes the stream on close so it is not left half-open, and sets status Disconnected as
+    /// StopAudioAsync does.
     /// </summary>
     private async Task HandleClosed(Exception ex)
     {
@@ -334,6 +335,7 @@ namespace SelroDex.NLP
       {
         await audioChannel?.Reader?.Completion;
         audioChannel = null;
+        StreamStatus = StreamStatus.Disconnected;
       }
     }
 
