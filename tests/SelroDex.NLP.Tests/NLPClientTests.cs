@@ -64,9 +64,7 @@ namespace SelroDex.NLP.Tests
     [Fact]
     public async Task StreamGivesInterimFinalAndSynthResults()
     {
-      var client = Create();
-      await client.ConnectAsync();
-      await client.StartAudioAsync();
+      var client = await StartStreaming();
       await client.SendAudioAsync(Audio("hello world"));
       await client.SendAudioAsync(Audio("good morning"));
       await WaitFor(() => synth.Count == 2);
@@ -99,9 +97,7 @@ namespace SelroDex.NLP.Tests
     [Fact]
     public async Task LanguageChangeWhileStreaming()
     {
-      var client = Create();
-      await client.ConnectAsync();
-      await client.StartAudioAsync();
+      var client = await StartStreaming();
       await client.SendAudioAsync(Audio("hello"));
       await WaitFor(() => final.Count == 1);
 
@@ -115,9 +111,7 @@ namespace SelroDex.NLP.Tests
     [Fact]
     public async Task EmptyBufferFailsStream()
     {
-      var client = Create();
-      await client.ConnectAsync();
-      await client.StartAudioAsync();
+      var client = await StartStreaming();
       await client.SendAudioAsync(new[] { new byte[0] });
       await WaitFor(() => client.StreamStatus == StreamStatus.Disconnected);
       Assert.Equal(new[] { StreamStatus.Streaming, StreamStatus.Disconnected }, statuses);
@@ -126,9 +120,7 @@ namespace SelroDex.NLP.Tests
     [Fact]
     public async Task StreamResumesAfterReconnect()
     {
-      var client = Create();
-      await client.ConnectAsync();
-      await client.StartAudioAsync();
+      var client = await StartStreaming();
 
       await hub.DisposeAsync();
       await WaitFor(() => client.StreamStatus == StreamStatus.Reconnecting);
@@ -144,9 +136,7 @@ namespace SelroDex.NLP.Tests
     [Fact]
     public async Task DisconnectWhileStreamingSetsDisconnected()
     {
-      var client = Create();
-      await client.ConnectAsync();
-      await client.StartAudioAsync();
+      var client = await StartStreaming();
       await client.DisconnectAsync();
       await WaitFor(() => client.StreamStatus == StreamStatus.Disconnected);
       Assert.Equal(new[] { StreamStatus.Streaming, StreamStatus.Disconnected }, statuses);
@@ -171,6 +161,14 @@ namespace SelroDex.NLP.Tests
       client.RecognitionHandler = (sender, e) => final.Enqueue(e.Message);
       client.SynthHandler = (sender, e) => synth.Enqueue(e.Data);
       client.StreamStatusHandler = (sender, e) => statuses.Enqueue(e.Status);
+      return client;
+    }
+
+    private async Task<NLPClient> StartStreaming()
+    {
+      var client = Create();
+      await client.ConnectAsync();
+      await client.StartAudioAsync();
       return client;
     }
 
