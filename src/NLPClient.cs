@@ -404,12 +404,19 @@ namespace SelroDex.NLP
 
     /// <summary>
     /// Async void because the hub handler is an Action; an exception from StopAudioAsync when no
-    /// stream exists is not observed here.
+    /// stream exists is caught and logged here, as nothing else observes it.
     /// </summary>
     private async void HandleStreamFailed()
     {
       logger.Warn("HandleStreamFailed: Stream Failed");
-      await StopAudioAsync();
+      try
+      {
+        await StopAudioAsync();
+      }
+      catch (Exception ex)
+      {
+        logger.Debug($"HandleStreamFailed: {ex.Message}");
+      }
     }
 
     #endregion Private Methods

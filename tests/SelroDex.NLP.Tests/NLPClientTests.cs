@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SelroDex.NLP.Events;
@@ -115,6 +116,12 @@ namespace SelroDex.NLP.Tests
       await client.SendAudioAsync(new[] { new byte[0] });
       await WaitFor(() => client.StreamStatus == StreamStatus.Disconnected);
       Assert.Equal(new[] { StreamStatus.Streaming, StreamStatus.Disconnected }, statuses);
+
+      // A StreamFailed with no stream active leaves the client receiving results.
+      var clients = hub.Services.GetRequiredService<IHubContext<NlpHub>>().Clients.All;
+      await clients.SendAsync("StreamFailed");
+      await clients.SendAsync("ReceiveRecognitionResult", "{\"Text\":\"after\"}");
+      await WaitFor(() => final.Count == 1);
     }
 
     [Fact]
