@@ -276,7 +276,7 @@ namespace SelroDex.NLP
     /// </summary>
     private async void ChangeInputLanguage(string input)
     {
-      if (input.Equals(inputLanguage) || connection?.State != HubConnectionState.Connected)
+      if (string.Equals(input, inputLanguage) || connection?.State != HubConnectionState.Connected)
       {
         return;
       }
@@ -293,7 +293,7 @@ namespace SelroDex.NLP
 
     private async void ChangeOutputLanguage(string output)
     {
-      if (output.Equals(outputLanguage) || connection?.State != HubConnectionState.Connected)
+      if (string.Equals(output, outputLanguage) || connection?.State != HubConnectionState.Connected)
       {
         return;
       }
@@ -310,7 +310,7 @@ namespace SelroDex.NLP
 
     private async void ChangeSynthLanguage(string synth)
     {
-      if (synth.Equals(synthLanguage) || connection?.State != HubConnectionState.Connected)
+      if (string.Equals(synth, synthLanguage) || connection?.State != HubConnectionState.Connected)
       {
         return;
       }

@@ -107,6 +107,12 @@ namespace SelroDex.NLP.Tests
       await client.SendAudioAsync(Audio("good morning"));
       await WaitFor(() => final.Count == 2);
       Assert.All(interim.Skip(1).Concat(final.Skip(1)), m => Assert.Equal(("de-DE", "es-ES"), (m.InputLanguage, m.OutputLanguage)));
+
+      // A null language is stored and then rejected at the next start.
+      client.SynthLanguage = null;
+      await client.StopAudioAsync();
+      var ex = await Assert.ThrowsAsync<Exception>(client.StartAudioAsync);
+      Assert.Equal("StartAudioAsync: Invalid input or output language.", ex.Message);
     }
 
     [Fact]
