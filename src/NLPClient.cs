@@ -333,6 +333,11 @@ namespace SelroDex.NLP
     {
       if (audioChannel?.Writer != null && audioChannel.Writer.TryComplete())
       {
+        // Nothing reads the channel once the connection is closed, so buffers still queued are
+        // dropped; otherwise the reader would never complete.
+        while (audioChannel.Reader.TryRead(out _))
+        {
+        }
         await audioChannel?.Reader?.Completion;
         audioChannel = null;
         StreamStatus = StreamStatus.Disconnected;
