@@ -143,7 +143,7 @@ namespace SelroDex.NLP
           !string.IsNullOrEmpty(outputLanguage) &&
           !string.IsNullOrEmpty(synthLanguage))
       {
-        audioChannel = System.Threading.Channels.Channel.CreateBounded<byte[][]>(AudioChannelCapacity);
+        audioChannel = Channel.CreateBounded<byte[][]>(AudioChannelCapacity);
         // The channel reader is sent as a client-to-server stream; the hub keeps pulling from it
         // until the writer completes.
         await connection.SendAsync("StreamAudio", audioChannel.Reader, inputLanguage, outputLanguage, synthLanguage);
@@ -177,13 +177,13 @@ namespace SelroDex.NLP
       {
         if (connection?.State == HubConnectionState.Connected)
         {
-          logger.Debug($"SendAudioAsync: Unable to send audio, stream has not been started.");
-          throw new Exception($"SendAudioAsync: Unable to send audio, stream has not been started.");
+          logger.Debug("SendAudioAsync: Unable to send audio, stream has not been started.");
+          throw new Exception("SendAudioAsync: Unable to send audio, stream has not been started.");
         }
         else
         {
-          logger.Debug($"SendAudioAsync: Unable to send audio, connection has not been established.");
-          throw new Exception($"SendAudioAsync: Unable to send audio, connection has not been established.");
+          logger.Debug("SendAudioAsync: Unable to send audio, connection has not been established.");
+          throw new Exception("SendAudioAsync: Unable to send audio, connection has not been established.");
         }
       }
     }
